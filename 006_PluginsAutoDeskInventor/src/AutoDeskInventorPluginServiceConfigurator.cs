@@ -1,0 +1,15 @@
+namespace Plugins.AutoDeskInventor
+{
+  using ManicTime;
+  using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+  using Microsoft.Extensions.DependencyInjection;
+
+  public class AutoDeskInventorPluginServiceConfigurator : IServiceConfigurator
+  {
+    public void ConfigureServices(IServiceCollection services)
+    {
+      // Registered as a singleton, so one retriever instance serves every document lookup.
+      services.AddSingleton<IDocumentRetreiver, InventorRetriever>();
+    }
+  }
+}

@@ -1,0 +1,20 @@
+using ManicTime.Client.Tracker.EventTracking.Handlers.Common;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.Socket
+{
+    public class SocketDocumentRetreiver : IDocumentRetreiver
+    {
+        DocumentSocketServer documentSocketServer;
+
+        public SocketDocumentRetreiver()
+        {
+            documentSocketServer = new DocumentSocketServer();
+        }
+
+        public DocumentInfo? GetDocument(ApplicationInfo application)
+        {
+            return DocumentSocketServer.GetDocument(application.ProcessName, application.ProcessId);
+        }
+    }
+}
