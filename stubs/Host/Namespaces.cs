@@ -1,0 +1,8 @@
+// Stand-in for host namespaces that the parts import but from which they call nothing here: each
+// holds one internal marker, only so that the namespace exists.
+namespace ManicTime.Client.Tracker.EventTracking.Handlers.Common
+{
+    internal static class NamespaceMarker
+    {
+    }
+}
