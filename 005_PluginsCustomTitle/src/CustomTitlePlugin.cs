@@ -10,6 +10,9 @@ namespace Plugins.CustomTitle
     [Plugin]
     public class CustomTitlePlugin : IDisposable
     {
+        /// <summary>Starts the header line of a rules file, which the rules loader skips.</summary>
+        public const string Name = "CustomTitle";
+
         private readonly CustomTitleRetreiver customTitleRetreiver;
         private readonly JumpListRecentFileRetriever jumpListRecentFileRetriever;
         private readonly IDisposable subscription;

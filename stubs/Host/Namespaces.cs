@@ -6,3 +6,10 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.Common
     {
     }
 }
+
+namespace ManicTime.Client.Tracker.ComputerInformation
+{
+    internal static class NamespaceMarker
+    {
+    }
+}
