@@ -25,6 +25,27 @@ namespace Plugins.AutoDeskInventor
       return string.Equals(application.ProcessName, "Inventor", StringComparison.OrdinalIgnoreCase);
     }
 
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+      try
+      {
+        DocumentInfo documentInfo = RetrieveDocument();
+        lock (documentInfoLookup)
+        {
+          documentInfoLookup[application.WindowTitle ?? string.Empty] = documentInfo;
+        }
+        return documentInfo;
+      }
+      catch (COMException ex) when ((uint)ex.ErrorCode == RpcServerCallRetryLater)
+      {
+        // The program is busy: the document last read for this window still stands.
+        lock (documentInfoLookup)
+        {
+          return documentInfoLookup.GetValueOrDefault(application.WindowTitle ?? string.Empty);
+        }
+      }
+    }
+
     private DocumentInfo RetrieveDocument()
     {
       dynamic oInventorApplication = null;
