@@ -7,12 +7,14 @@ using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using Microsoft.Extensions.DependencyInjection;
 
 var contentRoot = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "PluginHost");
 var settings = new GlobalAppSettings(Path.Combine(contentRoot, "Data"));
 var services = new ServiceCollection();
 services.AddSingleton(settings);
+services.AddLogging();
 
 var parts = Directory.GetFiles(AppContext.BaseDirectory, "*Plugins.*.dll")
     .Select(Assembly.LoadFrom)
@@ -84,20 +86,26 @@ void Document(string processName, int processId, string title)
 {
     var application = new ApplicationInfo { ProcessName = processName, ProcessId = processId, WindowTitle = title };
     foreach (var retreiver in provider.GetServices<IDocumentRetreiver>())
-    {
-        try
-        {
-            var document = retreiver.GetDocument(application);
-            Console.WriteLine($"{retreiver.GetType().Name}: " + (document == null
-                ? "no document"
-                : $"name={document.DocumentName} group={document.DocumentGroupName} type={document.DocumentType} title={document.Title}"));
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine($"{retreiver.GetType().Name}: {ex.GetType().Name}: {ex.Message}");
-        }
-    }
+        PrintDocument(retreiver.GetType().Name, () => retreiver.GetDocument(application));
+    // There are no windows here: a UI Automation retriever is asked about window handle 0.
+    foreach (var retreiver in provider.GetServices<IAutomationDocumentRetreiver>())
+        PrintDocument(retreiver.GetType().Name, () => retreiver.GetDocumentFromProcess(0));
     var process = new ActiveProcess { ProcessName = processName, ProcessId = processId };
     foreach (var statusProvider in provider.GetServices<IApplicationStatusProvider>())
         Console.WriteLine($"{statusProvider.GetType().Name}: status={statusProvider.GetApplicationStatus(process, 0)?.ToString() ?? "none"}");
+}
+
+void PrintDocument(string retreiverName, Func<DocumentInfo?> getDocument)
+{
+    try
+    {
+        var document = getDocument();
+        Console.WriteLine($"{retreiverName}: " + (document == null
+            ? "no document"
+            : $"name={document.DocumentName} group={document.DocumentGroupName} type={document.DocumentType} title={document.Title}"));
+    }
+    catch (Exception ex)
+    {
+        Console.WriteLine($"{retreiverName}: {ex.GetType().Name}: {ex.InnerException?.Message ?? ex.Message}");
+    }
 }
