@@ -78,10 +78,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                 }
 
-                // The filter compares [Start] against "to" as a lower bound and "from" as an upper
-                // bound, using the current culture's short "g" format. Every event is checked
-                // again against the period below.
-                string dateFilter = "[Start] >= '" + to.ToString("g") + "' AND [Start] <= '" + from.ToString("g") + "'";
+                // The filter keeps events starting from "from" to "to", using the current culture's
+                // short "g" format. Every event is checked again against the period below.
+                string dateFilter = "[Start] >= '" + from.ToString("g") + "' AND [Start] <= '" + to.ToString("g") + "'";
 
                 foreach (OutlookCalendar outlookCalendar in outlookCalendars)
                 {

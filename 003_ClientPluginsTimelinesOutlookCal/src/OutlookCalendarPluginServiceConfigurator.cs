@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -12,5 +13,6 @@ public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfig
     {
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

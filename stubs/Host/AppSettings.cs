@@ -2,6 +2,7 @@
 // through snapshots, and whose subscribers hear of every change.
 using System.Collections.Concurrent;
 using System.Globalization;
+using Finkit.ManicTime.Shared.Time;
 
 namespace Finkit.ManicTime.Shared.AppSettings
 {
@@ -10,6 +11,9 @@ namespace Finkit.ManicTime.Shared.AppSettings
         T Get<T>(string key);
 
         string DataDir();
+
+        /// <summary>The "day-start-shift" setting (hh:mm), zero when it isn't set.</summary>
+        TimeSpan GetDayStartShift();
     }
 
     public class GlobalAppSettings
@@ -23,10 +27,13 @@ namespace Finkit.ManicTime.Shared.AppSettings
             this.dataDir = dataDir;
         }
 
-        public IGlobalAppSettingsSnapshot GetSnapshot()
+        /// <summary>The settings as they are now; the arguments are the host's and change nothing here.</summary>
+        public IGlobalAppSettingsSnapshot GetSnapshot(object? owner = null, bool includeDefaults = true)
         {
             return new Snapshot(new Dictionary<string, string>(values), dataDir);
         }
+
+        public Duration DayStartShift => new(GetSnapshot().GetDayStartShift());
 
         public void Set(string key, string value)
         {
@@ -67,6 +74,9 @@ namespace Finkit.ManicTime.Shared.AppSettings
             }
 
             public string DataDir() => dataDir;
+
+            public TimeSpan GetDayStartShift() =>
+                values.TryGetValue("day-start-shift", out var text) ? TimeSpan.Parse(text, CultureInfo.InvariantCulture) : TimeSpan.Zero;
         }
     }
 }

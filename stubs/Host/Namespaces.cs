@@ -13,3 +13,10 @@ namespace ManicTime.Client.Tracker.ComputerInformation
     {
     }
 }
+
+namespace Finkit.ManicTime.Client.Plugins.Attributes
+{
+    internal static class NamespaceMarker
+    {
+    }
+}

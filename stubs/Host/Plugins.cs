@@ -22,14 +22,17 @@ namespace Finkit.ManicTime.Shared.Plugins
 
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
-    /// <summary>Where the host loaded a part from, and the folder the part may keep its content in.</summary>
+    /// <summary>Which part the host loaded (its spec), from where, and the folder the part may keep its content in.</summary>
     public class PluginContext
     {
-        public PluginContext(string assemblyDir, string contentDir)
+        public PluginContext(string spec, string assemblyDir, string contentDir)
         {
+            Spec = spec;
             AssemblyDir = assemblyDir;
             ContentDir = contentDir;
         }
+
+        public string Spec { get; }
 
         public string AssemblyDir { get; }
 

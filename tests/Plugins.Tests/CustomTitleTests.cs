@@ -24,7 +24,7 @@ public class CustomTitleTests : IDisposable
     /// <summary>Creates the part as the host does: its configurator, then its [Plugin] class.</summary>
     private IDocumentRetreiver Start()
     {
-        provider = Parts.Configure(new CustomTitlePluginServiceConfigurator(new PluginContext(Path.Combine(root, "Assembly"), Path.Combine(root, "Content"))),
+        provider = Parts.Configure(new CustomTitlePluginServiceConfigurator(new PluginContext("Plugins.CustomTitle", Path.Combine(root, "Assembly"), Path.Combine(root, "Content"))),
             services => services.AddSingleton(settings));
         ActivatorUtilities.CreateInstance<CustomTitlePlugin>(provider);
         return provider.GetRequiredService<IDocumentRetreiver>();
