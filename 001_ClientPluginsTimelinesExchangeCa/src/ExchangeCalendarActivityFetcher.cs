@@ -40,22 +40,22 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         DefaultNodeBehavior defaultNodeBehavior)
     {
         // the start and end time of the first/last day are adjusted to match the DayStartShift
-        var startTime = startDate.Days().ToExclusiveDateTimeOffset().Add((-_globalAppSettings.DayStartShift).ToTimeSpan());
+        var startTime = startDate.Days().ToExclusiveDateTimeOffset().Add(_globalAppSettings.DayStartShift.ToTimeSpan());
         // endDate is inclusive, so the range ends at the start of the day after it, moved by the
         // same shift as the start.
-        var endTime = (endDate + 1).Days().ToExclusiveDateTimeOffset().Add((-_globalAppSettings.DayStartShift).ToTimeSpan());
+        var endTime = (endDate + 1).Days().ToExclusiveDateTimeOffset().Add(_globalAppSettings.DayStartShift.ToTimeSpan());
 
         // Blocks on the async fetch through Task.Run, so the awaited work runs on the thread pool
         // and not on the caller's context.
         var activities = Task.Run(() => CalendarQueryHandler.ConfigureAndFetchCalendarData(
-                timeline.Source.Path.Substring(3), _credentials, startTime, endTime,
+                (ExchangeCalendarTimeline)timeline, _calendarService, _credentials, startTime, endTime,
                 () => _timelineEntityFactory.Create<Group>(timeline),
                 () => _timelineEntityFactory.Create<Activity>(timeline), _iIpe, _globalAppSettings))
             .Result;
 
         // Ensure every activity is exclusive by trimming overlaps
-        activities.Sort((a, b) => a.EndTime.CompareTo(b.EndTime));
-        // After sorting by end time, each activity is clipped to the start of any later-ending
+        activities.Sort((a, b) => a.StartTime.CompareTo(b.StartTime));
+        // After sorting by start time, each activity is clipped to the start of any later-starting
         // activity that begins before it ends. For example, 9:00-10:00 followed by 9:30-11:00
         // becomes 9:00-9:30. An activity that lies wholly inside another keeps its own times, and
         // the outer one is clipped.

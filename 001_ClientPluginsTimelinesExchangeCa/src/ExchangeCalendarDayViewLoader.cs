@@ -46,8 +46,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             // The day view always loads whole days. The start is taken at midnight of
             // fromLocalTime's date, and the end at midnight of the date after toLocalTime.
             var startDate = ((DateTimeOffset) fromLocalTime).ToHighestPrecisionInterval().ToDateTimeOffset().ToDate();
-            // Both bounds are moved forward by DayStartShift. The fetcher subtracts the shift
-            // instead.
+            // Both bounds are moved forward by DayStartShift, as the fetcher moves them.
             var startTime = startDate.Add(_globalAppSettings.DayStartShift.ToTimeSpan());
             var endDate = ((DateTimeOffset) toLocalTime).ToHighestPrecisionInterval().ToDateTimeOffset().ToNextDate();
             var endTime = endDate.Add(_globalAppSettings.DayStartShift.ToTimeSpan());
@@ -62,7 +61,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     try
                     {
                         var data = await CalendarQueryHandler.ConfigureAndFetchCalendarData(
-                            timeline.Source.Path.Substring(3), _credentials, startTime, endTime,
+                            (ExchangeCalendarTimeline)timeline, _calendarService, _credentials, startTime, endTime,
                             () => _timelineEntityFactory.Create<Group>(timeline),
                             () => _timelineEntityFactory.Create<Activity>(timeline), _iIpe,
                             _globalAppSettings);
@@ -73,7 +72,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                         lock (dict)
                         {
                             dict.Add(timeline,
-                                new DayViewLoadResult(activities, new Folder[2],
+                                new DayViewLoadResult(activities, new Folder[0],
                                     null));
                             // onLoadComplete runs once per successful timeline. Each call passes
                             // the same growing dictionary, which holds every timeline finished so

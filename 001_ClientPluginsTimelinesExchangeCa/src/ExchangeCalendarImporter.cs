@@ -195,6 +195,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 					}
 				}
 
+				// Timed events wholly outside the window, which the widened fetch returns, are
+				// skipped.
+				if (!eventItem.IsAllDayEvent && (eventItem.End.ToClockLocalTime() <= from || eventItem.Start.ToClockLocalTime() >= to))
+				{
+					continue;
+				}
+
 				var activity = getNewActivity();
 
 				activity.SourceId = eventItem.ItemId.Id;
@@ -211,8 +218,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				}
 				else
 				{
-					// Timed events are clamped to from/to; an event wholly outside the window is
-					// not skipped and yields a start after its end.
+					// Timed events are clamped to from/to.
 					activity.StartTime = from > eventItem.Start.ToClockLocalTime() ? from : eventItem.Start.ToClockLocalTime();
 					activity.EndTime = to < eventItem.End.ToClockLocalTime() ? to : eventItem.End.ToClockLocalTime();
 				}

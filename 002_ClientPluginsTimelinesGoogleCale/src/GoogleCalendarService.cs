@@ -6,7 +6,7 @@ using System.Threading;
 using System;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Services;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.GoogleCalendar;
 using Google.Apis.Calendar.v3.Data;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;

@@ -6,7 +6,9 @@ using System.Reflection;
 using System.Text.Json;
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -30,6 +32,8 @@ services.AddSingleton<ISourceTypeRegistry>(registry);
 services.AddSingleton<ITimelineFactory>(registry);
 services.AddSingleton<ITimelineEntityFactory>(registry);
 services.AddSingleton<ITranslator, Translator>();
+services.AddSingleton<IPE, PlainTextPasswords>();
+services.AddSingleton<TimelinesMessageClient>();
 var timelines = new Dictionary<string, Timeline>();
 
 var parts = Directory.GetFiles(AppContext.BaseDirectory, "*Plugins.*.dll")

@@ -1,9 +1,7 @@
 using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Client;
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -22,13 +20,8 @@ public class OutlookCalendarTests
     {
         var provider = Parts.Configure(new OutlookCalendarPluginServiceConfigurator(), services =>
         {
-            services.AddSingleton(new GlobalAppSettings(Path.GetTempPath()));
-            services.AddSingleton<ITimelineTypeRegistry>(registry);
-            services.AddSingleton<ISourceTypeRegistry>(registry);
-            services.AddSingleton<ITimelineFactory>(registry);
-            services.AddSingleton<ITimelineEntityFactory>(registry);
-            services.AddSingleton<ITranslator, Translator>();
-            services.AddTransient(sp => new Func<AddOutlookCalendarSourceTimelineViewModel>(sp.GetRequiredService<AddOutlookCalendarSourceTimelineViewModel>));
+            Parts.AddTimelineHost(services, registry, new GlobalAppSettings(Path.GetTempPath()));
+            Parts.AddFactory<AddOutlookCalendarSourceTimelineViewModel>(services);
         });
         ActivatorUtilities.CreateInstance<OutlookCalendarPlugin>(provider, new PluginContext("ClientPlugins.Timelines.OutlookCalendar", "", ""));
         return provider;

@@ -1,0 +1,116 @@
+using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Plugins.Tests;
+
+public class ExchangeCalendarTests
+{
+    private static readonly TimeZoneInfo Tokyo = TimeZoneInfo.FindSystemTimeZoneById("Tokyo Standard Time");
+    private static readonly DateTime Day = new(2026, 12, 16);
+    private readonly PluginRegistry registry = new();
+    private readonly GlobalAppSettings settings = new(Path.GetTempPath());
+
+    public ExchangeCalendarTests()
+    {
+        CalendarServers.EnsureStarted();
+        var provider = Parts.Configure(new ExchangeCalendarPluginServiceConfigurator(), services =>
+        {
+            Parts.AddTimelineHost(services, registry, settings);
+            Parts.AddFactory<AddExchangeCalendarSourceTimelineViewModel>(services);
+        });
+        ActivatorUtilities.CreateInstance<ExchangeCalendarPlugin>(provider, new PluginContext("ClientPlugins.Timelines.ExchangeCalendar", "", ""));
+    }
+
+    /// <summary>A timeline as the wizard stores it: a token valid for long, and the chosen calendars.</summary>
+    private ExchangeCalendarTimeline Timeline(params string[] selectedCalendars)
+    {
+        var timeline = (ExchangeCalendarTimeline)registry.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "Office 365");
+        timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+        timeline.AccessToken = "token";
+        timeline.ValidUntilUtc = "2099-01-01T00:00:00Z";
+        timeline.SerializedTokenCache = [];
+        timeline.SelectedCalendars = selectedCalendars;
+        return timeline;
+    }
+
+    private static DateTime Local(int hour) => TimeZoneInfo.ConvertTime(Day.AddHours(hour), Tokyo, TimeZoneInfo.Local);
+
+    private DayViewLoadResult LoadDay(Timeline timeline)
+    {
+        var results = new List<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)>();
+        using var done = new ManualResetEventSlim();
+        registry.DayViewLoaders[ExchangeCalendarLoaderPluginConstants.SourceTypeName].BeginLoad(
+            new Dictionary<Timeline, object> { { timeline, null! } }, Day, Day, (loaded, error) =>
+            {
+                results.Add((loaded, error));
+                done.Set();
+            });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        var report = Assert.Single(results);
+        Assert.Null(report.Error);
+        return report.Results[timeline];
+    }
+
+    private Activity[] Fetch(Timeline timeline) =>
+        registry.ActivityFetchers[ExchangeCalendarLoaderPluginConstants.SourceTypeName]
+            .Enumerate(timeline, DateOnly.FromDateTime(Day).DayNumber, DateOnly.FromDateTime(Day).DayNumber, "", DefaultNodeBehavior.Include).ToArray();
+
+    [Fact]
+    public void The_day_view_shows_the_selected_calendars_events_of_the_day_in_their_groups()
+    {
+        var timeline = Timeline("work", "home");
+
+        var result = LoadDay(timeline);
+
+        Assert.Empty(result.Folders);
+        var sync = Assert.Single(result.Activities, a => a.SourceId == "w1");
+        Assert.Equal("Sync (Room 2) [Red, Blue]", sync.DisplayName);
+        Assert.Equal((Local(18), Local(19)), (sync.StartTime, sync.EndTime));
+        Assert.Equal(("Work", 0xFF8000), (sync.Group.DisplayName, sync.Group.Color));
+        Assert.IsType<SingleGroupActivity>(sync);
+        var holiday = Assert.Single(result.Activities, a => a.SourceId == "h1");
+        Assert.Equal((Day, Day.AddDays(1), false, "Home"), (holiday.StartTime, holiday.EndTime, holiday.IsActive, holiday.Group.DisplayName));
+        Assert.Equal(["w1", "w2", "w3", "h1"], result.Activities.Select(a => a.SourceId));
+        Assert.Null(timeline.Timestamp);
+    }
+
+    [Fact]
+    public void The_fetch_trims_overlaps_so_an_event_inside_another_keeps_its_times()
+    {
+        var activities = Fetch(Timeline("work"));
+
+        Assert.Equal(["w1", "w2", "w3"], activities.Select(a => a.SourceId));
+        Assert.Equal((Local(20), Local(21)), (activities[1].StartTime, activities[1].EndTime));
+        Assert.Equal((Local(21), Local(22)), (activities[2].StartTime, activities[2].EndTime));
+        Assert.All(activities, a => Assert.True(a.StartTime <= a.EndTime));
+    }
+
+    [Fact]
+    public void The_day_start_shift_moves_the_day_view_and_the_fetch_window_forward()
+    {
+        settings.Set("day-start-shift", "04:00");
+
+        var loaded = LoadDay(Timeline("home")).Activities.Single();
+        var fetched = Fetch(Timeline("home")).Single();
+
+        Assert.Equal((Day.AddHours(4), Day.AddDays(1).AddHours(4)), (loaded.StartTime, loaded.EndTime));
+        Assert.Equal((Day.AddHours(4), Day.AddDays(1).AddHours(4)), (fetched.StartTime, fetched.EndTime));
+    }
+
+    [Fact]
+    public void Without_selected_calendars_the_default_calendar_goes_into_the_primary_calendar_group()
+    {
+        var activities = LoadDay(Timeline()).Activities;
+
+        Assert.Equal(["w1", "w2", "w3"], activities.Select(a => a.SourceId));
+        Assert.All(activities, a => Assert.Equal(("PrimaryCalendar", 0), (a.Group.DisplayName, a.Group.Color)));
+    }
+}
