@@ -40,11 +40,11 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
             // The timeline must be a GoogleCalendarTimeline, or the cast throws.
             Activity[] activities = googleCalendarImporter
                 .GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,
-                    getGroup: () => timelineEntityFactory.Create<Group>(timeline),
-                    getActivity: () => timelineEntityFactory.Create<Activity>(timeline),
+                    createGroup: () => timelineEntityFactory.Create<Group>(timeline),
+                    createActivity: () => timelineEntityFactory.Create<Activity>(timeline),
                     ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                    startDateTime: date.AsStartDateTime((TimeSpan)dayStartShift),
-                    endDateTime: date.AsEndDateTime((TimeSpan)dayStartShift));
+                    from: date.AsStartDateTime((TimeSpan)dayStartShift),
+                    to: date.AsEndDateTime((TimeSpan)dayStartShift));
 
             // Sorting only happens within one day's batch, so the overall order is by day, newest
             // first, then latest-ending first. For example, all of day 5 comes before day 4, even

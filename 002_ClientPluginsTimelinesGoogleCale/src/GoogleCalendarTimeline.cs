@@ -15,6 +15,11 @@ public class GoogleCalendarTimeline(
     Func<Timeline, string> getDefaultDisplayName
 ) : Timeline(timelineType, typeName, genericTypeName, getDefaultDisplayName)
 {
+    /// <summary>
+    /// The name of both the source type and the timeline type.
+    /// </summary>
+    public const string SourceTypeName = "ManicTime/GoogleCalendar";
+
     public int GroupColor
     {
         get { return GetPropertyValueOrDefault<int>(nameof(GroupColor)); }

@@ -1,0 +1,33 @@
+using System.ComponentModel;
+using System.Windows.Media;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    /// <summary>A calendar in the wizard's list.</summary>
+    public class GoogleCalendarListItem : INotifyPropertyChanged
+    {
+        private bool isChecked;
+
+        public string Id { get; set; }
+
+        public string Summary { get; set; }
+
+        public string Description { get; set; }
+
+        public SolidColorBrush BackgroundColor { get; set; }
+
+        public bool IsChecked
+        {
+            get => isChecked;
+            set
+            {
+                if (isChecked == value)
+                    return;
+                isChecked = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsChecked)));
+            }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+}
