@@ -84,7 +84,7 @@ while ((line = Console.ReadLine()) != null)
                 timeline.SourceTypeName = words[1];
                 timeline.TimelineKey = words[2];
                 foreach (var property in JsonDocument.Parse(File.ReadAllText(words[3])).RootElement.EnumerateObject())
-                    timeline.Properties[property.Name] = property.Value.Clone();
+                    timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString()! : property.Value.Clone();
                 timelines[words[2]] = timeline;
                 Console.WriteLine($"timeline {words[2]}: {timeline.GetType().Name}");
                 break;

@@ -1,22 +1,27 @@
 // Stand-in server for Microsoft Graph (the calendar routes that the Office 365 calendar part
-// calls) and the Google Calendar API v3 (the calendar list, the colours and events). It serves
-// both from a JSON data file, on 127.0.0.1, returns the events that overlap the requested window,
-// pages its lists two items at a time, and refuses a request without a bearer token.
+// calls), the Google Calendar API v3 (the calendar list, the colours and events) and the
+// Exchange Web Services FindItem request of the part's legacy path. It serves them from a JSON
+// data file, on 127.0.0.1, returns the events that overlap the requested window, pages its lists
+// two items at a time, and refuses a request without a bearer token (EWS: Basic credentials).
 using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 
 namespace CalendarServer;
 
 public sealed class CalendarServer : IDisposable
 {
     private const int PageSize = 2;
+    private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+    private static readonly XNamespace Messages = "http://schemas.microsoft.com/exchange/services/2006/messages";
+    private static readonly XNamespace Types = "http://schemas.microsoft.com/exchange/services/2006/types";
     private readonly JsonNode data;
     private readonly HttpListener listener = new();
     private readonly string prefix;
 
-    /// <summary>Serves the data file's "office365" part under /v1.0/ and its "google" part under /calendar/v3/.</summary>
+    /// <summary>Serves the data file's "office365" part under /v1.0/ and /EWS/, and its "google" part under /calendar/v3/.</summary>
     public CalendarServer(string dataFile, int port)
     {
         data = JsonNode.Parse(File.ReadAllText(dataFile))!;
@@ -27,6 +32,8 @@ public sealed class CalendarServer : IDisposable
     public string GraphUrl => prefix + "v1.0";
 
     public string GoogleUrl => prefix + "calendar/v3/";
+
+    public string EwsUrl => prefix + "EWS/Exchange.asmx";
 
     public void Start()
     {
@@ -54,6 +61,11 @@ public sealed class CalendarServer : IDisposable
     private void Answer(HttpListenerContext context)
     {
         var request = context.Request;
+        if (request.Url!.AbsolutePath.Equals("/EWS/Exchange.asmx", StringComparison.OrdinalIgnoreCase))
+        {
+            AnswerFindItem(context);
+            return;
+        }
         var (status, body) = (HttpStatusCode.NotFound, (JsonNode?)new JsonObject { ["error"] = "no such route" });
         try
         {
@@ -67,12 +79,56 @@ public sealed class CalendarServer : IDisposable
         {
             (status, body) = (HttpStatusCode.BadRequest, new JsonObject { ["error"] = ex.Message });
         }
-        Console.WriteLine($"{request.HttpMethod} {request.Url} -> {(int)status}");
-        var bytes = Encoding.UTF8.GetBytes(body!.ToJsonString());
+        Write(context, status, "application/json", body!.ToJsonString());
+    }
+
+    private static void Write(HttpListenerContext context, HttpStatusCode status, string contentType, string text)
+    {
+        Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url} -> {(int)status}");
+        var bytes = Encoding.UTF8.GetBytes(text);
         context.Response.StatusCode = (int)status;
-        context.Response.ContentType = "application/json";
+        context.Response.ContentType = contentType;
         context.Response.OutputStream.Write(bytes);
         context.Response.Close();
+    }
+
+    /// <summary>
+    /// EWS's FindItem with a calendar view: the default calendar's events that overlap the view's
+    /// StartDate..EndDate, as CalendarItems with their times in UTC. A request without Basic
+    /// credentials is answered with a Basic challenge.
+    /// </summary>
+    private void AnswerFindItem(HttpListenerContext context)
+    {
+        if (context.Request.Headers["Authorization"]?.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase) != true)
+        {
+            context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"EWS\"");
+            Write(context, HttpStatusCode.Unauthorized, "text/plain", "Basic credentials are required");
+            return;
+        }
+        var (status, text) = (HttpStatusCode.OK, "");
+        try
+        {
+            var view = XDocument.Load(context.Request.InputStream).Descendants(Messages + "CalendarView").Single();
+            var calendar = Office365Calendars().Single(c => (bool?)c["isDefaultCalendar"] == true);
+            var items = Events(calendar, (string)view.Attribute("StartDate")!, (string)view.Attribute("EndDate")!, Office365Time)
+                .Select(e => new XElement(Types + "CalendarItem",
+                    new XElement(Types + "ItemId", new XAttribute("Id", (string)e["id"]!)),
+                    new XElement(Types + "Subject", (string?)e["subject"]),
+                    e["categories"] is JsonArray categories ? new XElement(Types + "Categories", categories.Select(c => new XElement(Types + "String", (string?)c))) : null,
+                    new XElement(Types + "Start", Office365Time(e["start"]!).UtcDateTime),
+                    new XElement(Types + "End", Office365Time(e["end"]!).UtcDateTime),
+                    new XElement(Types + "IsAllDayEvent", (bool?)e["isAllDay"] ?? false),
+                    new XElement(Types + "Location", (string?)e["location"]?["displayName"])));
+            text = new XElement(Soap + "Envelope", new XElement(Soap + "Body", new XElement(Messages + "FindItemResponse",
+                new XElement(Messages + "ResponseMessages", new XElement(Messages + "FindItemResponseMessage", new XAttribute("ResponseClass", "Success"),
+                    new XElement(Messages + "ResponseCode", "NoError"),
+                    new XElement(Messages + "RootFolder", new XElement(Types + "Items", items))))))).ToString(SaveOptions.DisableFormatting);
+        }
+        catch (Exception ex)
+        {
+            (status, text) = (HttpStatusCode.BadRequest, ex.Message);
+        }
+        Write(context, status, "text/xml; charset=utf-8", text);
     }
 
     private JsonNode? Route(HttpListenerRequest request)

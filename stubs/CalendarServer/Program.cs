@@ -11,6 +11,7 @@ using var server = new CalendarServer.CalendarServer(args[0], args.Length > 1 ? 
 server.Start();
 Console.WriteLine($"OFFICE365_GRAPH_URL={server.GraphUrl}");
 Console.WriteLine($"GOOGLE_CALENDAR_URL={server.GoogleUrl}");
+Console.WriteLine($"EXCHANGE_EWS_URL={server.EwsUrl}");
 Console.WriteLine("Serving until stopped (Ctrl+C).");
 Thread.Sleep(Timeout.Infinite);
 return 0;

@@ -21,10 +21,24 @@ namespace Exchange365WS
         FindItemResponse FindItem(FindItemRequest request);
     }
 
+    /// <summary>
+    /// Sends to EXCHANGE_EWS_URL instead of the given address when that variable is set: over plain
+    /// HTTP, with the same Basic user name and password.
+    /// </summary>
     public class ExchangeServicePortTypeClient : ClientBase<ExchangeServicePortType>, ExchangeServicePortType
     {
-        public ExchangeServicePortTypeClient(Binding binding, EndpointAddress remoteAddress) : base(binding, remoteAddress)
+        public ExchangeServicePortTypeClient(Binding binding, EndpointAddress remoteAddress)
+            : base(EwsUrl == null ? binding : PlainHttpBasicBinding(), EwsUrl == null ? remoteAddress : new EndpointAddress(EwsUrl))
         {
+        }
+
+        private static string EwsUrl => Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL");
+
+        private static Binding PlainHttpBasicBinding()
+        {
+            var binding = new BasicHttpBinding(BasicHttpSecurityMode.TransportCredentialOnly);
+            binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
+            return binding;
         }
 
         public FindItemResponse FindItem(FindItemRequest request) => Channel.FindItem(request);

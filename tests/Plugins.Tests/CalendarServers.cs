@@ -9,6 +9,7 @@ internal static class CalendarServers
         server.Start();
         Environment.SetEnvironmentVariable("OFFICE365_GRAPH_URL", server.GraphUrl);
         Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", server.GoogleUrl);
+        Environment.SetEnvironmentVariable("EXCHANGE_EWS_URL", server.EwsUrl);
         return server;
     });
 

@@ -106,6 +106,21 @@ public class ExchangeCalendarTests
     }
 
     [Fact]
+    public void The_legacy_path_asks_exchange_web_services_for_the_default_calendars_events_of_the_day()
+    {
+        var timeline = (ExchangeCalendarTimeline)registry.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "Exchange");
+        timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+        timeline.Properties["b5a38e20-0e4a-4713-87ad-cdf58c08f89c:PropertyZ"] = "me@example.org";
+        timeline.Properties["53fba0e0-030b-4df9-96a2-4ca154b9b6d3:PropertyX"] = "secret";
+
+        var activities = LoadDay(timeline).Activities;
+
+        Assert.Equal(["w1", "w2", "w3"], activities.Select(a => a.SourceId));
+        Assert.Equal(("Sync (Room 2) [Red, Blue]", Local(18), Local(19)), (activities[0].DisplayName, activities[0].StartTime, activities[0].EndTime));
+        Assert.All(activities, a => Assert.Equal("PrimaryCalendar", a.Group.DisplayName));
+    }
+
+    [Fact]
     public void Without_selected_calendars_the_default_calendar_goes_into_the_primary_calendar_group()
     {
         var activities = LoadDay(Timeline()).Activities;

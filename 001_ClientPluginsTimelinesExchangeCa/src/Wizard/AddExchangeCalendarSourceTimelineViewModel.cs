@@ -343,10 +343,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current[Labels.ExchangeCalendarTimeLineShortTitle];
                 timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? UpdatedIntervalDefaultValue : int.Parse(UpdateInterval));
                 timeline.Color = GetEditedTimelineColor();
-                timeline.AccessToken = credentials.AccessToken;
-                // The typed token fields are set first, then the entries under these keys are
-                // removed from Properties.
+                // The old entry is removed first, then the new token is stored under the same key,
+                // so the saved timeline keeps it.
                 timeline.Properties.TryRemove("access_token", out _);
+                timeline.AccessToken = credentials.AccessToken;
                 timeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
                 timeline.ValidUntilUtc = credentials.ValidUntilUtc.FormatIso8601();
                 timeline.Properties.TryRemove("valid_until", out _);
