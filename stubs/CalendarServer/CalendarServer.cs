@@ -75,6 +75,10 @@ public sealed class CalendarServer : IDisposable
             else if (Route(request) is { } answer)
                 (status, body) = (HttpStatusCode.OK, answer);
         }
+        catch (KeyNotFoundException ex)
+        {
+            (status, body) = (HttpStatusCode.NotFound, new JsonObject { ["error"] = ex.Message });
+        }
         catch (Exception ex)
         {
             (status, body) = (HttpStatusCode.BadRequest, new JsonObject { ["error"] = ex.Message });
@@ -141,11 +145,11 @@ public sealed class CalendarServer : IDisposable
             ["v1.0", "me", "calendars"] => GraphPage(request, Office365Calendars().Select(WithoutEvents), skip),
             ["v1.0", "me", "mailboxSettings", "timeZone"] => new JsonObject { ["value"] = data["office365"]!["timeZone"]!.GetValue<string>() },
             ["v1.0", "me", "calendars", var id, "calendarView"] => GraphPage(request,
-                Events(Office365Calendars().Single(c => (string?)c["id"] == id), query["startDateTime"]!, query["endDateTime"]!, Office365Time), skip),
+                Events(Calendar(Office365Calendars(), id), query["startDateTime"]!, query["endDateTime"]!, Office365Time), skip),
             ["calendar", "v3", "colors"] => data["google"]!["colors"]!.DeepClone(),
             ["calendar", "v3", "users", "me", "calendarList"] => GooglePage("calendar#calendarList", GoogleCalendars().Select(WithoutEvents), skip),
             ["calendar", "v3", "calendars", var id, "events"] => GooglePage("calendar#events",
-                Events(GoogleCalendars().Single(c => (string?)c["id"] == id), query["timeMin"]!, query["timeMax"]!, GoogleTime), skip),
+                Events(Calendar(GoogleCalendars(), id), query["timeMin"]!, query["timeMax"]!, GoogleTime), skip),
             _ => null,
         };
     }
@@ -153,6 +157,10 @@ public sealed class CalendarServer : IDisposable
     private IEnumerable<JsonNode> Office365Calendars() => data["office365"]!["calendars"]!.AsArray()!;
 
     private IEnumerable<JsonNode> GoogleCalendars() => data["google"]!["calendars"]!.AsArray()!;
+
+    /// <summary>The calendar with that id; an unknown id is answered 404, as both APIs do.</summary>
+    private static JsonNode Calendar(IEnumerable<JsonNode> calendars, string id) =>
+        calendars.SingleOrDefault(c => (string?)c["id"] == id) ?? throw new KeyNotFoundException($"no calendar {id}");
 
     /// <summary>The calendar without its events.</summary>
     private static JsonNode WithoutEvents(JsonNode calendar)

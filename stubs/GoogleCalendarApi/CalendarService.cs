@@ -2,6 +2,7 @@
 // that the Google calendar part makes (the calendar list, the colours and events), built on the
 // served Google.Apis core as a generated client is, so that requests go over HTTP with the user's
 // credential. The GOOGLE_CALENDAR_URL environment variable points it at another server.
+using System.Globalization;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Discovery;
 using Google.Apis.Requests;
@@ -112,11 +113,11 @@ namespace Google.Apis.Calendar.v3
 
             /// <summary>Lower bound (exclusive) of the events' end times, as RFC 3339.</summary>
             [RequestParameter("timeMin", RequestParameterType.Query)]
-            public virtual string TimeMinRaw => TimeMin?.ToString("yyyy-MM-ddTHH:mm:sszzz");
+            public virtual string TimeMinRaw => TimeMin?.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
 
             /// <summary>Upper bound (exclusive) of the events' start times, as RFC 3339.</summary>
             [RequestParameter("timeMax", RequestParameterType.Query)]
-            public virtual string TimeMaxRaw => TimeMax?.ToString("yyyy-MM-ddTHH:mm:sszzz");
+            public virtual string TimeMaxRaw => TimeMax?.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
 
             /// <summary>Whether recurring events come as their single occurrences.</summary>
             [RequestParameter("singleEvents", RequestParameterType.Query)]

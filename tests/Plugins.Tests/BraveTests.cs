@@ -12,11 +12,10 @@ public class BraveTests
 {
     private static AutomationElement Window(string addressBarText, ControlType barType) =>
         new(ControlType.Pane, "window", null,
-            new AutomationElement(ControlType.Pane, null, null,
-                new AutomationElement(ControlType.ToolBar, "tools", null,
-                    new AutomationElement(ControlType.Group, "search", null),
-                    new AutomationElement(ControlType.Group, "address", null,
-                        new AutomationElement(barType, "bar", addressBarText)))));
+            new AutomationElement(ControlType.ToolBar, "tools", null,
+                new AutomationElement(ControlType.Group, "search", null),
+                new AutomationElement(ControlType.Group, "address", null,
+                    new AutomationElement(barType, "bar", addressBarText))));
 
     private static readonly AutomationStep[] Steps =
         [new(ControlType.Pane, null), new(ControlType.ToolBar, null), new(ControlType.Group, "address"), new(ControlType.Edit, null)];
@@ -66,6 +65,7 @@ public class BraveTests
     [InlineData("https://example.org/a?b=1", "https://example.org/a?b=1")]
     [InlineData("example.org/path", "https://example.org/path")]
     [InlineData("http://localhost:8080/", "http://localhost:8080/")]
+    [InlineData("http://intranet/x", "http://intranet/x")]
     [InlineData("search words", null)]
     [InlineData("word", null)]
     [InlineData("ftp://example.org/file", null)]
@@ -82,10 +82,9 @@ public class BraveTests
             new AutomationElement(ControlType.Pane, null, null,
                 new AutomationElement(ControlType.Pane, null, null,
                     new AutomationElement(ControlType.Pane, null, null,
-                        new AutomationElement(ControlType.Pane, null, null,
-                            new AutomationElement(ControlType.ToolBar, null, null,
-                                new AutomationElement(ControlType.Group, null, null,
-                                    new AutomationElement(ControlType.Edit, null, "example.org/a")))))))));
+                        new AutomationElement(ControlType.ToolBar, null, null,
+                            new AutomationElement(ControlType.Group, null, null,
+                                new AutomationElement(ControlType.Edit, null, "example.org/a"))))))));
         var retreiver = Parts.Configure(new BravePluginServiceConfigurator(), services => services.AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance))
             .GetRequiredService<IAutomationDocumentRetreiver>();
 

@@ -22,7 +22,6 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
     private bool _useCategories = true;
     private Exception _error;
     private OutlookCalendarModelItem[] _calendarList;
-    private bool _calendarListVisible;
 
     public string Title
     {
@@ -56,6 +55,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             if (_error == value)
                 return;
             _error = value;
+            ViewHelper.ShowError(WindowHost, _error);
             OnPropertyChanged(nameof(Error));
         }
     }
@@ -69,18 +69,6 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
                 return;
             _calendarList = value;
             OnPropertyChanged(nameof(CalendarList));
-        }
-    }
-
-    public bool CalendarListVisible
-    {
-        get => _calendarListVisible;
-        set
-        {
-            if (_calendarListVisible == value)
-                return;
-            _calendarListVisible = value;
-            OnPropertyChanged(nameof(CalendarListVisible));
         }
     }
 
@@ -111,13 +99,11 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
                     IsChecked = timeline != null && timeline.OutlookCalendars.Any(c => c.OutlookCalendarId == folder.Id)
                 })
                 .ToArray();
-            CalendarListVisible = true;
         }
         catch (Exception e)
         {
             ApplicationLog.WriteError(e);
             Error = e;
-            CalendarListVisible = false;
         }
     }
 

@@ -3,12 +3,12 @@ using UIAComWrapper;
 
 namespace Plugins.Common;
 
-/// <summary>One level of an <see cref="AutomationPath"/>: a child of this control type and, where given, this name.</summary>
+/// <summary>One level of an <see cref="AutomationPath"/>: an element of this control type and, where given, this name.</summary>
 public record AutomationStep(ControlType ControlType, string? Name);
 
 /// <summary>
-/// A path through a window's UI Automation tree: from the window's root element, each step matches
-/// a child of the element the step before found.
+/// A path through a window's UI Automation tree: the first step matches the window's own element
+/// (the one FromHandle gives), each later step a child of the element the step before found.
 /// </summary>
 public class AutomationPath
 {
@@ -40,12 +40,15 @@ public class AutomationPath
             return null;
         }
 
+        IEnumerable<AutomationElement> candidates = [element];
         for (var i = 0; i < steps.Length && element != null; i++)
         {
             var step = steps[i];
-            element = element.Children.FirstOrDefault(c => c.ControlType == step.ControlType && (step.Name == null || c.Name == step.Name));
+            element = candidates.FirstOrDefault(c => c.ControlType == step.ControlType && (step.Name == null || c.Name == step.Name));
             if (element == null)
                 LogError("Step {Step} ({ControlType} {Name}) not found in window {WindowHandle}", i, step.ControlType, step.Name, windowHandle);
+            else
+                candidates = element.Children;
         }
 
         return element;
