@@ -44,43 +44,20 @@ namespace Exchange365WS
         public FindItemResponse FindItem(FindItemRequest request) => Channel.FindItem(request);
     }
 
+    /// <summary>The FindItem request with its DateTimePrecision header; the other headers the legacy path passes are null and not sent.</summary>
     [MessageContract(IsWrapped = false)]
     public class FindItemRequest
     {
         [MessageHeader(Namespace = Ns.Types)]
-        public object ExchangeImpersonation;
-
-        [MessageHeader(Namespace = Ns.Types)]
-        public object SerializedSecurityContext;
-
-        [MessageHeader(Namespace = Ns.Types)]
-        public object MailboxCulture;
-
-        [MessageHeader(Namespace = Ns.Types)]
-        public object RequestServerVersion;
-
-        [MessageHeader(Namespace = Ns.Types)]
         public DateTimePrecisionType DateTimePrecision;
-
-        [MessageHeader(Namespace = Ns.Types)]
-        public object TimeZoneContext;
 
         [MessageBodyMember(Namespace = Ns.Messages, Order = 0)]
         public FindItemType FindItem;
 
-        public FindItemRequest()
-        {
-        }
-
         public FindItemRequest(object exchangeImpersonation, object serializedSecurityContext, object mailboxCulture, object requestServerVersion,
             DateTimePrecisionType dateTimePrecision, object timeZoneContext, FindItemType findItem)
         {
-            ExchangeImpersonation = exchangeImpersonation;
-            SerializedSecurityContext = serializedSecurityContext;
-            MailboxCulture = mailboxCulture;
-            RequestServerVersion = requestServerVersion;
             DateTimePrecision = dateTimePrecision;
-            TimeZoneContext = timeZoneContext;
             FindItem = findItem;
         }
     }
@@ -96,7 +73,6 @@ namespace Exchange365WS
     public enum DateTimePrecisionType
     {
         Seconds,
-        Milliseconds,
     }
 
     [XmlType(Namespace = Ns.Messages)]
@@ -126,7 +102,6 @@ namespace Exchange365WS
     [XmlType(Namespace = Ns.Types)]
     public enum DefaultShapeNamesType
     {
-        IdOnly,
         AllProperties,
     }
 

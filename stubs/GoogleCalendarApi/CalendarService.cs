@@ -193,9 +193,6 @@ namespace Google.Apis.Calendar.v3.Data
     {
         [JsonProperty("background")]
         public virtual string Background { get; set; }
-
-        [JsonProperty("foreground")]
-        public virtual string Foreground { get; set; }
     }
 
     public class Events : IDirectResponseSchema

@@ -1,5 +1,5 @@
 // Stand-in for host services that the calendar parts take: password decryption, the timelines
-// message client that saves a timeline, and the client's colour helper.
+// message client that the host saves a timeline through, and the client's colour helper.
 namespace Finkit.ManicTime.Common.Servers.Repositories
 {
     /// <summary>The host's decryption of stored passwords.</summary>
@@ -21,7 +21,7 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
 
     public class TimelinesMessageClient
     {
-        /// <summary>Saves the timeline and answers it with its new timestamp.</summary>
+        /// <summary>Stamps the timeline with a new timestamp and answers it; the host would store it.</summary>
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
             timeline.Timestamp = DateTime.UtcNow.Ticks;

@@ -16,44 +16,18 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
             ManicTimeCalendars,
         }
 
-        private readonly Func<string> getDisplayName;
-
         public SourceType(string name, Func<string> getDisplayName, SourceTypeGroups group)
         {
             Name = name;
-            this.getDisplayName = getDisplayName;
-            Group = group;
         }
 
         public string Name { get; }
 
-        public SourceTypeGroups Group { get; }
+        public SourceType WithHelpTopic(string helpTopic) => this;
 
-        public string HelpTopic { get; private set; }
+        public SourceType WithIcon32Path(string icon32Path) => this;
 
-        public string Icon32Path { get; private set; }
-
-        public Func<string> GetDescription { get; private set; }
-
-        public string DisplayName => getDisplayName();
-
-        public SourceType WithHelpTopic(string helpTopic)
-        {
-            HelpTopic = helpTopic;
-            return this;
-        }
-
-        public SourceType WithIcon32Path(string icon32Path)
-        {
-            Icon32Path = icon32Path;
-            return this;
-        }
-
-        public SourceType WithGetDescription(Func<string> getDescription)
-        {
-            GetDescription = getDescription;
-            return this;
-        }
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 
     public interface ISourceTypeRegistry
@@ -77,8 +51,6 @@ namespace Finkit.ManicTime.Client
         private readonly List<(string TimelineTypeName, Type EntityType, Func<object> Create)> entityFactories = new();
         private int lastGroupId;
 
-        public Dictionary<string, TimelineType> TimelineTypes { get; } = new();
-
         public Dictionary<string, SourceType> SourceTypes { get; } = new();
 
         public Dictionary<string, IDayViewLoader> DayViewLoaders { get; } = new();
@@ -87,7 +59,9 @@ namespace Finkit.ManicTime.Client
 
         public Dictionary<string, Func<object>> AddTimelineViewModelFactories { get; } = new();
 
-        public void RegisterTimeline(TimelineType timelineType) => TimelineTypes.Add(timelineType.TypeName, timelineType);
+        public void RegisterTimeline(TimelineType timelineType)
+        {
+        }
 
         public void RegisterTimelineFactory(string timelineTypeName, Func<Timeline> createTimeline) => timelineFactories.Add(timelineTypeName, createTimeline);
 

@@ -3,8 +3,6 @@ namespace Finkit.ManicTime.Shared.Time
 {
     public readonly record struct Duration(TimeSpan Value)
     {
-        public static Duration operator -(Duration duration) => new(-duration.Value);
-
         public TimeSpan ToTimeSpan() => Value;
     }
 

@@ -35,22 +35,13 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public TimelineType(string pluginSpec, string typeName, Func<string> getDefaultDisplayName)
         {
-            PluginSpec = pluginSpec;
             TypeName = typeName;
             this.getDefaultDisplayName = getDefaultDisplayName;
         }
 
-        public string PluginSpec { get; }
-
         public string TypeName { get; }
 
-        public bool AllowMultipleInstances { get; private set; }
-
-        public TimelineType WithAllowMultipleInstances(bool allowMultipleInstances)
-        {
-            AllowMultipleInstances = allowMultipleInstances;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances(bool allowMultipleInstances) => this;
 
         public string GetDefaultDisplayName() => getDefaultDisplayName();
     }
@@ -200,13 +191,10 @@ namespace Finkit.ManicTime.Client.Views.DayView
         {
             Activities = activities.ToArray();
             Folders = folders;
-            Timestamp = timestamp;
         }
 
         public Activity[] Activities { get; }
 
         public Folder[] Folders { get; }
-
-        public object Timestamp { get; }
     }
 }

@@ -22,8 +22,6 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public event Action<MessageButtons> CloseRequested;
-
         public string Name { get; set; }
 
         public string HelpTopic { get; set; }
@@ -67,7 +65,10 @@ namespace Finkit.ManicTime.Client.Main.Views
         {
         }
 
-        protected void OnCloseRequested(MessageButtons result) => CloseRequested?.Invoke(result);
+        /// <summary>Asks the host to close the wizard; the host would close it.</summary>
+        protected void OnCloseRequested(MessageButtons result)
+        {
+        }
 
         protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
@@ -107,18 +108,18 @@ namespace Finkit.ManicTime.Client.Views
         public const string AuthenticationIssues = "help/authentication-issues";
     }
 
-    /// <summary>What the timeline editor wizard adds and changes.</summary>
+    /// <summary>The timeline editor wizard's state: the edited timeline, and what the page adds or changes, which the host would store.</summary>
     public class TimelineEditorWizardState
     {
         public Timeline EditedTimeline { get; set; }
 
-        public List<Timeline> AddedTimelines { get; } = new();
+        public void AddTimeline(Timeline timeline)
+        {
+        }
 
-        public List<Timeline> UpdatedTimelines { get; } = new();
-
-        public void AddTimeline(Timeline timeline) => AddedTimelines.Add(timeline);
-
-        public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
+        public void UpdateTimeline(Timeline timeline)
+        {
+        }
     }
 }
 

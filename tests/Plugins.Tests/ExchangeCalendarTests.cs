@@ -15,6 +15,9 @@ public class ExchangeCalendarTests
 {
     private static readonly TimeZoneInfo Tokyo = TimeZoneInfo.FindSystemTimeZoneById("Tokyo Standard Time");
     private static readonly DateTime Day = new(2026, 12, 16);
+    // The data file's work calendar: its timed events of Day, with their Tokyo hours.
+    private static readonly (string Id, string Name, int From, int To)[] WorkEvents =
+        [("w1", "Sync (Room 2) [Red, Blue]", 18, 19), ("w2", "Review", 20, 23), ("w3", "Call", 21, 22)];
     private readonly PluginRegistry registry = new();
     private readonly GlobalAppSettings settings = new(Path.GetTempPath());
 
@@ -43,6 +46,15 @@ public class ExchangeCalendarTests
 
     private static DateTime Local(int hour) => TimeZoneInfo.ConvertTime(Day.AddHours(hour), Tokyo, TimeZoneInfo.Local);
 
+    /// <summary>The work events that fall on the local day, on this machine's clock and clipped to the day, as the parts give them.</summary>
+    private static (string Id, string Name, DateTime Start, DateTime End)[] WorkEventsOn(DateTime day) =>
+        WorkEvents.Where(e => Local(e.To) > day && Local(e.From) < day.AddDays(1))
+            .Select(e => (e.Id, e.Name, Local(e.From) > day ? Local(e.From) : day, Local(e.To) < day.AddDays(1) ? Local(e.To) : day.AddDays(1)))
+            .ToArray();
+
+    private static (string, string, DateTime, DateTime)[] Shown(IEnumerable<Activity> activities) =>
+        activities.Select(a => (a.SourceId, a.DisplayName, a.StartTime, a.EndTime)).ToArray();
+
     private DayViewLoadResult LoadDay(Timeline timeline)
     {
         var results = new List<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)>();
@@ -59,9 +71,9 @@ public class ExchangeCalendarTests
         return report.Results[timeline];
     }
 
-    private Activity[] Fetch(Timeline timeline) =>
+    private Activity[] Fetch(Timeline timeline, DateTime day) =>
         registry.ActivityFetchers[ExchangeCalendarLoaderPluginConstants.SourceTypeName]
-            .Enumerate(timeline, DateOnly.FromDateTime(Day).DayNumber, DateOnly.FromDateTime(Day).DayNumber, "", DefaultNodeBehavior.Include).ToArray();
+            .Enumerate(timeline, DateOnly.FromDateTime(day).DayNumber, DateOnly.FromDateTime(day).DayNumber, "", DefaultNodeBehavior.Include).ToArray();
 
     [Fact]
     public void The_day_view_shows_the_selected_calendars_events_of_the_day_in_their_groups()
@@ -71,25 +83,25 @@ public class ExchangeCalendarTests
         var result = LoadDay(timeline);
 
         Assert.Empty(result.Folders);
-        var sync = Assert.Single(result.Activities, a => a.SourceId == "w1");
-        Assert.Equal("Sync (Room 2) [Red, Blue]", sync.DisplayName);
-        Assert.Equal((Local(18), Local(19)), (sync.StartTime, sync.EndTime));
-        Assert.Equal(("Work", 0xFF8000), (sync.Group.DisplayName, sync.Group.Color));
-        Assert.IsType<SingleGroupActivity>(sync);
-        var holiday = Assert.Single(result.Activities, a => a.SourceId == "h1");
-        Assert.Equal((Day, Day.AddDays(1), false, "Home"), (holiday.StartTime, holiday.EndTime, holiday.IsActive, holiday.Group.DisplayName));
-        Assert.Equal(["w1", "w2", "w3", "h1"], result.Activities.Select(a => a.SourceId));
+        Assert.Equal([.. WorkEventsOn(Day), ("h1", "Holiday", Day, Day.AddDays(1))], Shown(result.Activities));
+        Assert.All(result.Activities.SkipLast(1), a => Assert.Equal(("Work", 0xFF8000, true), (a.Group.DisplayName, a.Group.Color, a.IsActive)));
+        Assert.Equal(("Home", false), (result.Activities[^1].Group.DisplayName, result.Activities[^1].IsActive));
+        Assert.All(result.Activities, a => Assert.IsType<SingleGroupActivity>(a));
         Assert.Null(timeline.Timestamp);
     }
 
     [Fact]
     public void The_fetch_trims_overlaps_so_an_event_inside_another_keeps_its_times()
     {
-        var activities = Fetch(Timeline("work"));
+        // The local day of w3, which lies inside w2.
+        var day = Local(21).Date;
 
-        Assert.Equal(["w1", "w2", "w3"], activities.Select(a => a.SourceId));
-        Assert.Equal((Local(20), Local(21)), (activities[1].StartTime, activities[1].EndTime));
-        Assert.Equal((Local(21), Local(22)), (activities[2].StartTime, activities[2].EndTime));
+        var activities = Fetch(Timeline("work"), day);
+
+        var review = Assert.Single(activities, a => a.SourceId == "w2");
+        Assert.Equal((Local(20) > day ? Local(20) : day, Local(21)), (review.StartTime, review.EndTime));
+        var call = Assert.Single(activities, a => a.SourceId == "w3");
+        Assert.Equal((Local(21), Local(22)), (call.StartTime, call.EndTime));
         Assert.All(activities, a => Assert.True(a.StartTime <= a.EndTime));
     }
 
@@ -99,7 +111,7 @@ public class ExchangeCalendarTests
         settings.Set("day-start-shift", "04:00");
 
         var loaded = LoadDay(Timeline("home")).Activities.Single();
-        var fetched = Fetch(Timeline("home")).Single();
+        var fetched = Fetch(Timeline("home"), Day).Single();
 
         Assert.Equal((Day.AddHours(4), Day.AddDays(1).AddHours(4)), (loaded.StartTime, loaded.EndTime));
         Assert.Equal((Day.AddHours(4), Day.AddDays(1).AddHours(4)), (fetched.StartTime, fetched.EndTime));
@@ -115,8 +127,7 @@ public class ExchangeCalendarTests
 
         var activities = LoadDay(timeline).Activities;
 
-        Assert.Equal(["w1", "w2", "w3"], activities.Select(a => a.SourceId));
-        Assert.Equal(("Sync (Room 2) [Red, Blue]", Local(18), Local(19)), (activities[0].DisplayName, activities[0].StartTime, activities[0].EndTime));
+        Assert.Equal(WorkEventsOn(Day), Shown(activities));
         Assert.All(activities, a => Assert.Equal("PrimaryCalendar", a.Group.DisplayName));
     }
 
@@ -125,7 +136,7 @@ public class ExchangeCalendarTests
     {
         var activities = LoadDay(Timeline()).Activities;
 
-        Assert.Equal(["w1", "w2", "w3"], activities.Select(a => a.SourceId));
+        Assert.Equal(WorkEventsOn(Day).Select(e => e.Id), activities.Select(a => a.SourceId));
         Assert.All(activities, a => Assert.Equal(("PrimaryCalendar", 0), (a.Group.DisplayName, a.Group.Color)));
     }
 }

@@ -14,6 +14,13 @@ namespace Plugins.Tests;
 public class GoogleCalendarTests : IDisposable
 {
     private static readonly DateTime Day = new(2026, 12, 16);
+    // The data file's events of the Me and Team calendars, in their order: a timed event by its UTC
+    // hours of Day, an all-day event by the local hours of its dates.
+    private static readonly (string Calendar, string Name, double From, double To, bool AllDay)[] Events =
+    [
+        ("Me", "Dentist (Main St 1)", 8.5, 9.5, false), ("Me", "Late", 23, 25, false), ("Me", "Conference", -24, 48, true), ("Me", "Yesterday", -24, 0, true),
+        ("Team", "Standup", 10, 10.25, false), ("Team", "Planning", 14, 15, false), ("Team", "Retro", 38, 39, false),
+    ];
     private readonly string contentDir = Directory.CreateTempSubdirectory("google").FullName;
     private readonly PluginRegistry registry = new();
 
@@ -42,6 +49,23 @@ public class GoogleCalendarTests : IDisposable
         return timeline;
     }
 
+    /// <summary>
+    /// The calendars' events of the local day, as the parts give them: a timed event on this
+    /// machine's clock, clipped to the day; an all-day event that spans the day as the whole day,
+    /// inactive.
+    /// </summary>
+    private static (string Calendar, string Name, DateTime Start, DateTime End, bool IsActive)[] EventsOn(DateTime day, params string[] calendars)
+    {
+        DateTime Utc(double hours) => DateTime.SpecifyKind(Day.AddHours(hours), DateTimeKind.Utc).ToLocalTime();
+        var end = day.AddDays(1);
+        return Events.Where(e => calendars.Contains(e.Calendar))
+            .Where(e => e.AllDay ? Day.AddHours(e.From) <= day && Day.AddHours(e.To) >= end : Utc(e.To) > day && Utc(e.From) < end)
+            .Select(e => e.AllDay
+                ? (e.Calendar, e.Name, day, end, false)
+                : (e.Calendar, e.Name, Utc(e.From) > day ? Utc(e.From) : day, Utc(e.To) < end ? Utc(e.To) : end, true))
+            .ToArray();
+    }
+
     private List<(Timeline Timeline, DayViewLoadResult Result, Exception Error)> LoadDay(params Timeline[] timelines)
     {
         var reports = new List<(Timeline, DayViewLoadResult, Exception)>();
@@ -62,24 +86,8 @@ public class GoogleCalendarTests : IDisposable
     {
         var activities = Assert.Single(LoadDay(Timeline("me@example.org", "team"))).Result.Activities;
 
-        var dentist = Assert.Single(activities, a => a.DisplayName == "Dentist (Main St 1)");
-        Assert.Equal((Day.AddHours(9.5) - TimeSpan.FromHours(1), Day.AddHours(10.5) - TimeSpan.FromHours(1)),
-            (dentist.StartTime.ToUniversalTime(), dentist.EndTime.ToUniversalTime()));
-        Assert.Equal(("Me", 0xAC725E), (dentist.Group.DisplayName, dentist.Group.Color));
-        Assert.Equal(("Team", 0xFF0000), (activities.Single(a => a.DisplayName == "Standup").Group.DisplayName, activities.Single(a => a.DisplayName == "Standup").Group.Color));
-        var late = Assert.Single(activities, a => a.DisplayName == "Late");
-        Assert.Equal(Day.AddDays(1), late.EndTime);
-        Assert.Equal(["Dentist (Main St 1)", "Late", "Conference", "Standup", "Planning"], activities.Select(a => a.DisplayName));
-    }
-
-    [Fact]
-    public void An_all_day_event_shows_on_the_days_it_spans_as_the_whole_inactive_day()
-    {
-        var activities = Assert.Single(LoadDay(Timeline("me@example.org"))).Result.Activities;
-
-        var conference = Assert.Single(activities, a => a.DisplayName == "Conference");
-        Assert.Equal((Day, Day.AddDays(1), false), (conference.StartTime, conference.EndTime, conference.IsActive));
-        Assert.DoesNotContain(activities, a => a.DisplayName == "Yesterday");
+        Assert.Equal(EventsOn(Day, "Me", "Team"), activities.Select(a => (a.Group.DisplayName, a.DisplayName, a.StartTime, a.EndTime, a.IsActive)));
+        Assert.All(activities, a => Assert.Equal(a.Group.DisplayName == "Me" ? 0xAC725E : 0xFF0000, a.Group.Color));
     }
 
     [Fact]
@@ -87,10 +95,9 @@ public class GoogleCalendarTests : IDisposable
     {
         var activities = registry.ActivityFetchers[GoogleCalendarTimeline.SourceTypeName]
             .Enumerate(Timeline("me@example.org", "team"), DateOnly.FromDateTime(Day).DayNumber - 1, DateOnly.FromDateTime(Day).DayNumber, "", DefaultNodeBehavior.Include)
-            .Select(a => (a.DisplayName, a.StartTime.Date)).ToArray();
+            .Select(a => (a.DisplayName, a.StartTime, a.EndTime)).ToArray();
 
-        Assert.Equal([("Late", Day), ("Conference", Day), ("Planning", Day), ("Standup", Day), ("Dentist (Main St 1)", Day),
-            ("Conference", Day.AddDays(-1)), ("Yesterday", Day.AddDays(-1))], activities);
+        Assert.Equal(new[] { Day, Day.AddDays(-1) }.SelectMany(d => EventsOn(d, "Me", "Team").OrderByDescending(e => e.End).Select(e => (e.Name, e.Start, e.End))), activities);
     }
 
     [Fact]
@@ -104,7 +111,7 @@ public class GoogleCalendarTests : IDisposable
         Assert.Equal(2, reports.Count);
         var goodReport = Assert.Single(reports, r => r.Timeline == good);
         Assert.Null(goodReport.Error);
-        Assert.Equal(2, goodReport.Result.Activities.Length);
+        Assert.Equal(EventsOn(Day, "Team").Length, goodReport.Result.Activities.Length);
         var failedReport = Assert.Single(reports, r => r.Timeline == failing);
         Assert.NotNull(failedReport.Error);
         Assert.Null(failedReport.Result);
