@@ -15,9 +15,9 @@ public class ExchangeCalendarTests
 {
     private static readonly TimeZoneInfo Tokyo = TimeZoneInfo.FindSystemTimeZoneById("Tokyo Standard Time");
     private static readonly DateTime Day = new(2026, 12, 16);
-    // The data file's work calendar: its timed events of Day, with their Tokyo hours.
+    // The data file's work calendar: its timed events, with their Tokyo hours from the start of Day.
     private static readonly (string Id, string Name, int From, int To)[] WorkEvents =
-        [("w1", "Sync (Room 2) [Red, Blue]", 18, 19), ("w2", "Review", 20, 23), ("w3", "Call", 21, 22)];
+        [("w1", "Sync (Room 2) [Red, Blue]", 18, 19), ("w2", "Review", 20, 23), ("w3", "Call", 21, 22), ("w4", "Tomorrow", 34, 35)];
     private readonly PluginRegistry registry = new();
     private readonly GlobalAppSettings settings = new(Path.GetTempPath());
 

@@ -13,7 +13,7 @@ public class ExchangeCalendarService
 		binding.Security.Mode = BasicHttpSecurityMode.Transport;
 		binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
 		EndpointAddress address = new EndpointAddress(remoteAddress);
-		ExchangeServicePortTypeClient client = new ExchangeServicePortTypeClient(binding, address);
+		using ExchangeServicePortTypeClient client = new ExchangeServicePortTypeClient(binding, address);
 		client.ClientCredentials.UserName.UserName = username;
 		client.ClientCredentials.UserName.Password = password;
 		// The calendar view expands recurring series into occurrences within from..to; at most 500

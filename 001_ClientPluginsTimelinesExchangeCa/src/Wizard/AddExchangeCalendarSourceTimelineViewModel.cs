@@ -222,10 +222,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 // Set before TestConnection so the sign-in call receives false for an edited
                 // timeline.
                 isInitialized = true;
-                TestConnection();
-                // Editing starts a test straight away, so the button stays off unless that test
-                // fails.
+                // Editing starts a test straight away, so the button is turned off first and stays
+                // off unless that test fails, even at once.
                 TestConnectionCommand.CanExecute = false;
+                TestConnection();
             }
         }
 
@@ -402,10 +402,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// </summary>
         protected override void OnCancel()
         {
-            if (cts != null)
+            // Read once, since a finishing attempt clears the field on another thread.
+            var source = cts;
+            if (source != null)
             {
-                cts.Cancel();
-                cts.Dispose();
+                source.Cancel();
+                source.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
