@@ -138,7 +138,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                     ? Translation.Current[WizardPage.AddGoogleTimelineWizardPage]
                     : State.EditedTimeline.DisplayName;
-                await LoadCalendarList();
+                // Async void, so a failure to load the list is shown through Error, not thrown.
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception exception)
+                {
+                    Error = exception;
+                }
             }
             // Editing keeps the existing account, so signing in again is disabled.
             AuthorizeCommand.CanExecute = State.EditedTimeline == null;
@@ -226,8 +234,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         private bool TryFinish()
         {
             ConnectionStatusVisible = false;
-            // Finishing needs either an existing timeline or a fresh credential.
-            if ((State.EditedTimeline != null || userCredential != null) == false)
+            // Finishing needs either an existing timeline or a fresh credential, and a loaded
+            // calendar list.
+            if ((State.EditedTimeline != null || userCredential != null) == false || CalendarList == null)
                 return false;
 
             GoogleCalendarTimeline timeline;
