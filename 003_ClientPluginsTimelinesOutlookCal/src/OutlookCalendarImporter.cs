@@ -169,12 +169,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 activity.Group = groups[subjectKey.ToLower()];
                             }
 
-                            // When both parts are present the text is "Location: " + status, a
+                            // When both parts are present the text is "Location: " + location, a
                             // newline and the body. With one part only that part is kept, and with
                             // neither the result is empty.
-                            activity.TooltipDescription = (!String.IsNullOrEmpty(responseStatus) || !String.IsNullOrEmpty(description)) ?
-                                              (!string.IsNullOrEmpty(responseStatus) ?
-                                              (!string.IsNullOrEmpty(description) ? "Location: " + responseStatus + Environment.NewLine + description : "Location: " + responseStatus) :
+                            activity.TooltipDescription = (!String.IsNullOrEmpty(location) || !String.IsNullOrEmpty(description)) ?
+                                              (!string.IsNullOrEmpty(location) ?
+                                              (!string.IsNullOrEmpty(description) ? "Location: " + location + Environment.NewLine + description : "Location: " + location) :
                                               description) :
                                               string.Empty;
                             activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(activity.TooltipDescription);
@@ -208,6 +208,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         item = CallByName(restrictedItems, "GetNext", System.Reflection.BindingFlags.InvokeMethod);
                     }
 
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(items);
                     Marshal.ReleaseComObject(calendarFolderToAccess);
                 }
