@@ -89,7 +89,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 						}
 					}
 
-					var startEnd = CalendarItemService.GetTimes(eventItem, timeZone, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
+					var startEnd = CalendarItemService.GetTimes(eventItem, timeZone, from, to);
 
 					// A null range from GetTimes means the timed event falls outside the day;
 					// all-day events skip this check and take the whole day.

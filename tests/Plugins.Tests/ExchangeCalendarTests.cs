@@ -109,12 +109,13 @@ public class ExchangeCalendarTests
     public void The_day_start_shift_moves_the_day_view_and_the_fetch_window_forward()
     {
         settings.Set("day-start-shift", "04:00");
+        var from = Day.AddHours(4);
 
-        var loaded = LoadDay(Timeline("home")).Activities.Single();
+        var loaded = LoadDay(Timeline("work", "home")).Activities;
         var fetched = Fetch(Timeline("home"), Day).Single();
 
-        Assert.Equal((Day.AddHours(4), Day.AddDays(1).AddHours(4)), (loaded.StartTime, loaded.EndTime));
-        Assert.Equal((Day.AddHours(4), Day.AddDays(1).AddHours(4)), (fetched.StartTime, fetched.EndTime));
+        Assert.Equal([.. WorkEventsOn(from), ("h1", "Holiday", from, from.AddDays(1))], Shown(loaded));
+        Assert.Equal((from, from.AddDays(1)), (fetched.StartTime, fetched.EndTime));
     }
 
     [Fact]
