@@ -79,8 +79,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 // The filter keeps events that end after "from" and start by "to", so events begun
-                // earlier are kept too, using the current culture's short "g" format. Every event is
-                // checked again against the period below.
+                // earlier are kept too; dates use the current culture's short "g" format. Every event
+                // is checked again against the period below.
                 string dateFilter = "[End] > '" + from.ToString("g") + "' AND [Start] <= '" + to.ToString("g") + "'";
 
                 foreach (OutlookCalendar outlookCalendar in outlookCalendars)
