@@ -96,8 +96,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Renewal starts once less than 10 minutes of validity remain, so a token does not
             // expire partway through a multi-call fetch. An already expired token also falls under
             // this check.
-            var timeLc = TimeSpan.FromMinutes(10); // renew if less than 10min time left
-            if (this.credentials.ValidUntilUtc < (DateTime.UtcNow.Add(timeLc)))
+            var renewalMargin = TimeSpan.FromMinutes(10); // renew if less than 10min time left
+            if (this.credentials.ValidUntilUtc < (DateTime.UtcNow.Add(renewalMargin)))
             {
                 // With no cached token state there is nothing to refresh silently, so a full
                 // sign-in is required.

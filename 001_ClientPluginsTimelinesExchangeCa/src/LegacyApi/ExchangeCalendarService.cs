@@ -30,25 +30,24 @@ public class ExchangeCalendarService
 
 	private static IEnumerable<CalendarItemType> ReadCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView)
 	{
-		FindItemType target = new FindItemType();
-		target.ParentFolderIds = new BaseFolderIdType[1] { new DistinguishedFolderIdType() };
-		FindItemType targetGroup = target;
+		FindItemType findItem = new FindItemType();
+		findItem.ParentFolderIds = new BaseFolderIdType[1] { new DistinguishedFolderIdType() };
 		ItemResponseShapeType itemShape = new ItemResponseShapeType
 		{
 			BaseShape = DefaultShapeNamesType.AllProperties
 		};
-		targetGroup.Item = calendarView;
-		((DistinguishedFolderIdType)targetGroup.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
-		targetGroup.Traversal = ItemQueryTraversalType.Shallow;
-		targetGroup.ItemShape = itemShape;
-		FindItemResponse response = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, targetGroup));
+		findItem.Item = calendarView;
+		((DistinguishedFolderIdType)findItem.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
+		findItem.Traversal = ItemQueryTraversalType.Shallow;
+		findItem.ItemShape = itemShape;
+		FindItemResponse response = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findItem));
 		// Only the first response message is checked, since the request names a single folder; any
 		// non-success class becomes an exception carrying the server's code and text.
-		if (((BaseResponseMessageType)response.FindItemResponse1).ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
+		if (response.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != ResponseClassType.Success)
 		{
-			throw new Exception(string.Format("Error {0}: {1}", ((BaseResponseMessageType)response.FindItemResponse1).ResponseMessages.Items[0].ResponseCode, ((BaseResponseMessageType)response.FindItemResponse1).ResponseMessages.Items[0].MessageText));
+			throw new Exception(string.Format("Error {0}: {1}", response.FindItemResponse1.ResponseMessages.Items[0].ResponseCode, response.FindItemResponse1.ResponseMessages.Items[0].MessageText));
 		}
-		ArrayOfRealItemsType arrayOfRealItems = ((FindItemResponseMessageType)((BaseResponseMessageType)response.FindItemResponse1).ResponseMessages.Items[0]).RootFolder.Item;
+		ArrayOfRealItemsType arrayOfRealItems = ((FindItemResponseMessageType)response.FindItemResponse1.ResponseMessages.Items[0]).RootFolder.Item;
 		// A range with no appointments yields null Items rather than an empty array, so return an
 		// empty sequence.
 		if (arrayOfRealItems.Items == null)
