@@ -222,7 +222,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // Runs TryFinish on the UI dispatcher from a worker task, because it sets bound
             // properties and reads CalendarList, which the view owns.
-            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(new Func<bool>(TryFinish)));
+            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(TryFinish));
         }
 
         private async Task<bool> AuthorizeUser(CancellationToken cancellationToken)
