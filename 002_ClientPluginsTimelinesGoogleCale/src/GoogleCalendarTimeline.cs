@@ -1,5 +1,3 @@
-#region AUTO-GENERATED (manictime-cli)
-
 using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
@@ -35,5 +33,3 @@ public class GoogleCalendarTimeline(
         set { Properties[nameof(CalendarsToShow)] = value; }
     }
 }
-
-#endregion AUTO-GENERATED (manictime-cli)
