@@ -157,17 +157,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 activity.Group = outlookGroups.GetGroup(olCategories);
                             else
                             {
-                                string subjectKey = subject;
-                                if (!groups.ContainsKey(subjectKey.ToLower()))
+                                if (!groups.ContainsKey(subject.ToLower()))
                                 {
                                     Group group = getNewGroup();
-                                    group.DisplayName = subjectKey;
+                                    group.DisplayName = subject;
                                     group.DisplayKey = group.DisplayName;
-                                    group.Color = RandomColorGenerator.GetRandomColor(subjectKey);
-                                    group.SourceId = subjectKey;
-                                    groups.Add(subjectKey.ToLower(), group);
+                                    group.Color = RandomColorGenerator.GetRandomColor(subject);
+                                    group.SourceId = subject;
+                                    groups.Add(subject.ToLower(), group);
                                 }
-                                activity.Group = groups[subjectKey.ToLower()];
+                                activity.Group = groups[subject.ToLower()];
                             }
 
                             // When both parts are present the text is "Location: " + location, a
@@ -234,17 +233,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             object outlookApp = null;
             try
             {
-                var calendarProgId = Type.GetTypeFromProgID("Outlook.Application");
-                if (calendarProgId == null)
+                var outlookType = Type.GetTypeFromProgID("Outlook.Application");
+                if (outlookType == null)
                     throw new InvalidOperationException("Outlook calendar ProgID Outlook.Application does not exist. Is Outlook installed?");
-                outlookApp = Activator.CreateInstance(calendarProgId);
+                outlookApp = Activator.CreateInstance(outlookType);
                 var defaultNamespace = CallByName(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty);
                 var folders = CallByName(defaultNamespace, "Folders", System.Reflection.BindingFlags.GetProperty);
-                var oEvents = new List<OutlookCalendarFolder>();
-                IterateThroughFolders(oEvents, "", folders, 0);
+                var calendarFolders = new List<OutlookCalendarFolder>();
+                IterateThroughFolders(calendarFolders, "", folders, 0);
                 Marshal.ReleaseComObject(defaultNamespace);
                 Marshal.ReleaseComObject(folders);
-                return oEvents;
+                return calendarFolders;
             } finally
             {
                 if (outlookApp != null)
@@ -257,7 +256,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// Recursion continues below calendar folders at any depth, and below other folders only
         /// while depth is 0 or 1.
         /// </summary>
-        private static void IterateThroughFolders(List<OutlookCalendarFolder> oEvents, string prefix, object folder, int depth)
+        private static void IterateThroughFolders(List<OutlookCalendarFolder> calendarFolders, string prefix, object folder, int depth)
         {
             var folderScanningEnumerator = CallByName(folder, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
             while (folderScanningEnumerator != null)
@@ -267,13 +266,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 // scan.
                 try
                 {
-                    var olFolder = CallByName(folderScanningEnumerator, "DefaultItemType", System.Reflection.BindingFlags.GetProperty);
+                    var defaultItemType = CallByName(folderScanningEnumerator, "DefaultItemType", System.Reflection.BindingFlags.GetProperty);
                     var folderName = CallByName(folderScanningEnumerator, "Name", System.Reflection.BindingFlags.GetProperty);
                     // 1 is olAppointmentItem
-                    if ((int)olFolder == 1)
+                    if ((int)defaultItemType == 1)
                     {
                         var entryId = CallByName(folderScanningEnumerator, "EntryID", System.Reflection.BindingFlags.GetProperty);
-                        oEvents.Add(new OutlookCalendarFolder()
+                        calendarFolders.Add(new OutlookCalendarFolder()
                         {
                             Name = String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + '/' + (folderName != null ? folderName.ToString() : null),
                             Id = entryId.ToString()
@@ -281,8 +280,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     }
 
                     var subFolders = CallByName(folderScanningEnumerator, "Folders", System.Reflection.BindingFlags.GetProperty);
-                    if ((int)olFolder == 1 || depth <= 1)
-                        IterateThroughFolders(oEvents, String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + '/' + (folderName != null ? folderName.ToString() : null), subFolders, depth + 1);
+                    if ((int)defaultItemType == 1 || depth <= 1)
+                        IterateThroughFolders(calendarFolders, String.IsNullOrEmpty(prefix) ? folderName.ToString() : prefix + '/' + (folderName != null ? folderName.ToString() : null), subFolders, depth + 1);
                     Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception ex)
