@@ -139,11 +139,11 @@ namespace Plugins.CustomTitle
                                 // An alt replacement that does not match skips the whole rule. An
                                 // alt pattern without a replacement that does not match leaves the
                                 // name empty but keeps the rule.
-                                if (!TryTitle(application.WindowTitle, rule.AltTitlePattern, rule.AltTitleReplacement, out string nameFormat))
+                                if (!TryTitle(application.WindowTitle, rule.AltTitlePattern, rule.AltTitleReplacement, out string altTitle))
                                 {
                                     continue;
                                 }
-                                name = nameFormat;
+                                name = altTitle;
                             }
                             else
                             {
@@ -201,11 +201,11 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private bool TryTitle(string windowTitle, string titleFormat, string? titleReplace, out string title)
+        private bool TryTitle(string windowTitle, string titlePattern, string? titleReplacement, out string title)
         {
             int matchCount = 0;
 
-            title = Regex.Replace(windowTitle, titleFormat, Replace);
+            title = Regex.Replace(windowTitle, titlePattern, Replace);
             // The count shows whether the pattern matched at all. It does not test whether the
             // output differs from the input.
             return matchCount != 0;
@@ -213,7 +213,7 @@ namespace Plugins.CustomTitle
             string Replace(Match m)
             {
                 ++matchCount;
-                return m.Result(titleReplace!);
+                return m.Result(titleReplacement!);
             }
         }
 
@@ -371,13 +371,12 @@ namespace Plugins.CustomTitle
         {
             if (fields.Length > index)
             {
-                var str = fields[index];
-                var str2 = str == null ? null : str.Trim();
-                if ((str2 == null) || string.IsNullOrEmpty(str2))
+                var field = fields[index]?.Trim();
+                if (string.IsNullOrEmpty(field))
                 {
                     return null;
                 }
-                return str2;
+                return field;
             }
             return null;
         }
